@@ -28,6 +28,9 @@ using System.Threading.Channels;
 
 namespace EldaTor; 
 public class App : Application {
+    /// <summary>What the desktop window shares with its pages; MainViewModel is set before the window is made.</summary>
+    public static Core.AppState AppState { get; } = new();
+
     public override void Initialize() {
         Services.CrashLog.Write("app initialize");
         // The dark variant is set before the branch so that both the server path and the XAML path
@@ -125,6 +128,7 @@ public class App : Application {
             try {
                 Services.CrashLog.Write("creating window");
                 var vm = new ViewModels.AppViewModel();
+                AppState.MainViewModel = vm;
                 desktop.MainWindow = new Views.MainWindow { DataContext = vm };
                 // The view model is owned here and disposed only on a desktop exit.
                 desktop.Exit += (_, e) => {

@@ -13,3 +13,7 @@ public sealed class LoginSession {
     [JsonPropertyName("code_length")] public int CodeLength { get; set; }   = 12;
     [JsonPropertyName("expires_in")]  public int ExpiresIn { get; set; }    = 600;
 }
+
+public sealed class AuthResult {
+    [JsonPropertyName("token")] public string Token { get; set; } = "";
+}

@@ -24,3 +24,13 @@ public sealed class TopupStart {
     [JsonPropertyName("stars")]       public bool Stars { get; set; }
     [JsonPropertyName("message")]     public string? Message { get; set; }
 }
+
+/// <summary>
+/// The id is the payment id; only a pending top-up can be cancelled.
+/// </summary>
+public sealed class TopupItem {
+    [JsonPropertyName("id")]         public string Id { get; set; } = "";
+    [JsonPropertyName("amount_rub")] public double AmountRub { get; set; }
+    [JsonPropertyName("status")]     public string Status { get; set; } = "";
+    [JsonIgnore] public bool CanCancel => Status == "pending";
+}

@@ -21,7 +21,8 @@ internal sealed class ApiException(string message, bool retry = false, bool unau
     /// </summary>
     public bool Retry { get; } = retry;
     /// <summary>
-    /// Set only when no token is available, so callers can send the user back to sign-in.
+    /// Set when no token is available or the server answers 401, so callers can send the user back
+    /// to sign-in.
     /// </summary>
     public bool Unauthorized { get; } = unauthorized;
 }
@@ -31,7 +32,13 @@ internal sealed class ApiException(string message, bool retry = false, bool unau
 /// </summary>
 internal sealed class ApiClient
 {
-    public const string BaseUrl = "https://app.vpn-shop.example/shop/app/";
+    /// <summary>
+    /// The shop's address; the VPN_API_URL environment variable, when set, points the client
+    /// elsewhere (runs and tests use it to reach a backend on this machine).
+    /// </summary>
+    public static string BaseUrl => Environment.GetEnvironmentVariable("VPN_API_URL") is { Length: > 0 } url
+        ? url
+        : "https://app.vpn-shop.example/shop/app/";
     public const string Version = "1.2.15";
 
     /// <summary>
@@ -349,10 +356,14 @@ internal sealed class ApiClient
                 CrashLog.Write("http GET " + path, null);
             }
             using HttpResponseMessage res = await _http.SendAsync(req);
-            // The HTTP status is never checked; error statuses are handled only through the ok
-            // field of a JSON body. An empty body raises an error that includes the status code.
+            // Apart from 401, which ends the session, error statuses are handled only through the
+            // ok field of a JSON body. An empty body raises an error that includes the status code.
             string raw = res.Content == null ? "" : await res.Content.ReadAsStringAsync();
             CrashLog.Write("http " + path + " status=" + (int)res.StatusCode + " len=" + raw.Length, null);
+            if (res.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                throw new ApiException("Сессия истекла, войдите снова", unauthorized: true);
+            }
             if (string.IsNullOrWhiteSpace(raw))
             {
                 throw new ApiException("Пустой ответ сервера (" + (int)res.StatusCode + ")");

@@ -107,10 +107,11 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             Vpn = s;
             OnPropertyChanged(nameof(PowerLabel));
             OnPropertyChanged(nameof(PowerSub));
-            // Every Connected state, including one reached by failover, is checked again through
-            // the tunnel. The check is started without awaiting so the state callback does not
+            // A fresh Connected state, including one reached by failover, is checked through the
+            // tunnel. The Connected state that SetLatency raises already has a latency and is not
+            // checked again. The check is started without awaiting so the state callback does not
             // block.
-            if (s is VpnState.Connected now) _ = VerifyConnection(now);
+            if (s is VpnState.Connected { LatencyMs: null } now) _ = VerifyConnection(now);
         });
         _telemetry.NewSession();
         _telemetry.Track("app_open");
@@ -166,6 +167,36 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     };
 
     public Action<string>? CopyText { get; set; }
+
+    /// <summary>Shows or hides the window's tray icon; set by the window the way CopyText is.</summary>
+    public Action<bool>? ShowTray { get; set; }
+
+    /// <summary>The window reports its state by name; a minimized window keeps a tray icon.</summary>
+    public void SetWindowState(string state) => ShowTray?.Invoke(state == "Minimized");
+
+    /// <summary>The first top-up that can still be cancelled, for the Welcome page's balance card.</summary>
+    public TopupItem? PendingTopup => Topups?.Items.FirstOrDefault(t => t.CanCancel);
+
+    /// <summary>The Welcome page's server list: number, name and the probe's round trip.</summary>
+    public List<ServerListItem> ServerItems => (Servers?.Servers ?? []).Select((s, i) => new ServerListItem(i + 1, s.Name,
+        !s.Online ? "выкл." : Probes.GetValueOrDefault(s.Id) is not { } p ? "…" : p.RttMs is { } rtt ? $"{rtt} мс" : "нет ответа",
+        s)).ToList();
+
+    // Settings page links, kept in the store
+    public string? PurchaseURL { get => _store.PurchaseURL; set => _store.PurchaseURL = value; }
+    public string? PayURL { get => _store.PayURL; set => _store.PayURL = value; }
+    public string? GitURL { get => _store.GitURL; set => _store.GitURL = value; }
+    public string? DevmeURL { get => _store.DevmeURL; set => _store.DevmeURL = value; }
+    public string? AdvBundlesURL { get => _store.AdvBundlesURL; set => _store.AdvBundlesURL = value; }
+    public string? ProBoosterUrl { get => _store.ProBoosterUrl; set => _store.ProBoosterUrl = value; }
+    public string? UID { get => _store.UID; set => _store.UID = value; }
+    public string? Password { get => _store.Password; set => _store.Password = value; }
+
+    partial void OnServersChanged(ServersResult? value) => OnPropertyChanged(nameof(ServerItems));
+
+    partial void OnProbesChanged(Dictionary<string, Probe> value) => OnPropertyChanged(nameof(ServerItems));
+
+    partial void OnTopupsChanged(TopupsResult? value) => OnPropertyChanged(nameof(PendingTopup));
 
     /* ---------- жизненный цикл ---------- */
 
@@ -474,6 +505,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         _store.LastKeyId = id;
         OnPropertyChanged(nameof(CurrentKey));
+        OnPropertyChanged(nameof(CurrentKeyName));
+        OnPropertyChanged(nameof(PowerSub));
         _ = LoadServers(autoProbe: true);
     }
 
@@ -482,6 +515,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         _store.LastKeyId = key.Id;
         OnPropertyChanged(nameof(CurrentKey));
+        OnPropertyChanged(nameof(CurrentKeyName));
+        OnPropertyChanged(nameof(PowerSub));
         Overlay = OverlayKind.Key;
         _ = LoadKey(key.Id);
     }
@@ -644,6 +679,14 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         else ConnectSelected();
     }
 
+    /// <summary>Back to automatic choice, then connect through its pick.</summary>
+    [RelayCommand]
+    private void ConnectFast()
+    {
+        SetAutoMode(true);
+        ConnectSelected();
+    }
+
     [RelayCommand]
     private void Disconnect()
     {
@@ -684,9 +727,10 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         catch (ConfigException ex)
         {
             // A config build error stops any engine still running and shows the failure both as a
-            // state and as a toast.
+            // state and as a toast. The state is posted so that it lands after the Disconnected
+            // state that Disconnect posts.
             _vpn.Disconnect();
-            Vpn = new VpnState.Failed(ex.Message);
+            Dispatcher.UIThread.Post(() => Vpn = new VpnState.Failed(ex.Message));
             ShowToast(ex.Message);
         }
     }
@@ -727,7 +771,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         else
         {
             _vpn.Disconnect();
-            Vpn = new VpnState.Failed("Не удалось получить интернет через VPN");
+            Dispatcher.UIThread.Post(() => Vpn = new VpnState.Failed("Не удалось получить интернет через VPN"));
         }
     }
 
@@ -852,7 +896,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         // Read is changed in place, so the list is replaced with a copy to raise the change. The
         // server call is fire-and-forget, and a failure is ignored.
         Notifications = Notifications.ToList(); // пересборка списка, чтобы карточка перерисовалась
-        try { await _api.MarkRead(item.Id); } catch { }
+        try { await _api.MarkRead([item.Id]); } catch { }
     }
 
     [RelayCommand]
@@ -1163,6 +1207,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         // session.
         if (value is VpnState.Connected c) _vpnSession ??= c;
         else FlushVpnSession();
+        OnPropertyChanged(nameof(PowerLabel));
+        OnPropertyChanged(nameof(PowerSub));
     }
 
     partial void OnLatestReleaseChanged(DesktopRelease? value)

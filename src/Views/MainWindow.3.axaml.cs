@@ -13,12 +13,12 @@ namespace EldaTor.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
+    /// <summary>
+    /// Runs once the markup is loaded (InitializeComponent); before that, FindControl returns null
+    /// and no handlers get attached.
+    /// </summary>
+    private void InitShell()
     {
-        // Must run before SetupTitleBar and SetupNavigation; until the markup is loaded,
-        // FindControl returns null and no handlers get attached.
-        AvaloniaXamlLoader.Load(this);
-
         // Use the shared view model when it already exists
         if (App.AppState.MainViewModel != null)
             DataContext = App.AppState.MainViewModel;

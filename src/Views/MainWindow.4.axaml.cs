@@ -114,30 +114,49 @@ public partial class MainWindow : Window
         return line;
     });
 
-    public MainWindow()
+    private TrayIcon? _trayIcon;
+
+    /// <summary>
+    /// The window's own view model is the one App owns (its DataContext); this only starts passing
+    /// window states to it.
+    /// </summary>
+    private void InitWindowState()
     {
         SetTrayVisibility(false);
-        var vm = new AppViewModel();
-        DataContext = vm;
         // The window state is sent as its enum name, such as "Minimized", for tray handling.
         _windowStateSubscription = this.GetObservable(WindowStateProperty)
-            .Subscribe(new AnonymousObserver<WindowState>(windowState => vm.SetWindowState(windowState.ToString())));
+            .Subscribe(new AnonymousObserver<WindowState>(windowState => (DataContext as AppViewModel)?.SetWindowState(windowState.ToString())));
     }
 
     /// <summary>
-    /// Entry templates run with the entry as DataContext, so commands are found on the enclosing
-    /// Window's DataContext; the paired empty Binding passes the entry itself as the parameter.
+    /// Shows or hides the tray icon, made on first show with a blank placeholder image; a click on
+    /// it brings the window back.
     /// </summary>
-    private static Binding WindowCommand(string commandName) => new Binding("DataContext." + commandName)
+    public void SetTrayVisibility(bool visible)
     {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-    };
+        if (_trayIcon is null)
+        {
+            if (!visible) return;
+            var blank = new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(16, 16), new Vector(96, 96),
+                Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Premul);
+            _trayIcon = new TrayIcon { Icon = new WindowIcon(blank), ToolTipText = Title };
+            _trayIcon.Clicked += (_, _) =>
+            {
+                Show();
+                WindowState = WindowState.Normal;
+                Activate();
+            };
+        }
+        _trayIcon.IsVisible = visible;
+    }
 
     protected override void OnClosed(EventArgs e)
     {
         // Disposed on close so the view model stops receiving window states.
         _windowStateSubscription?.Dispose();
         _windowStateSubscription = null;
+        _trayIcon?.Dispose();
+        _trayIcon = null;
         base.OnClosed(e);
     }
 }

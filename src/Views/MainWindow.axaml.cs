@@ -17,6 +17,17 @@ public partial class MainWindow : Window
         MinHeight = 640;
         Background = Avalonia.Media.Brush.Parse("#03100A");
 
+        // Registered before any DataContext is set, so the first one (the shared view model that
+        // InitShell takes, or the one App assigns) is wired too.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is AppViewModel vm)
+            {
+                vm.CopyText = text => Clipboard?.SetTextAsync(text);
+                vm.ShowTray = SetTrayVisibility;
+            }
+        };
+
         if (OsInfo.IsServer)
         {
             // Server systems skip the window XAML and use a small code-built control tree.
@@ -37,9 +48,13 @@ public partial class MainWindow : Window
                 WindowTransparencyLevel.AcrylicBlur,
                 WindowTransparencyLevel.None
             };
+            // The converter resources must exist before the XAML that looks them up is loaded.
+            AddConverterResources(Resources);
             InitializeComponent();
             CrashLog.Write("MainWindow inited");
+            InitShell();
         }
+        InitWindowState();
 
         Opened += (_, _) =>
         {
@@ -52,13 +67,6 @@ public partial class MainWindow : Window
             }
         };
 
-        // The VM is created with DataContext, so wire clipboard after assignment.
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is AppViewModel vm)
-                vm.CopyText = text => Clipboard?.SetTextAsync(text);
-        };
-
         KeyDown += (_, e) =>
         {
             // Escape is marked handled only when Back() reports it navigated, so unhandled Escape
@@ -66,6 +74,12 @@ public partial class MainWindow : Window
             if (e.Key == Key.Escape && DataContext is AppViewModel vm && vm.Back())
                 e.Handled = true;
         };
+    }
+
+    private void OnNavClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: string section })
+            App.AppState.SwitchSection?.Invoke(section);
     }
 
     private async System.Threading.Tasks.Task UnstickTopmost()

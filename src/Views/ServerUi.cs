@@ -43,7 +43,7 @@ internal static class ServerUi
         var root = Col(24, HorizontalAlignment.Center, VerticalAlignment.Center);
         root.Children.Add(Label("EldaTor", 32, true));
         root.Children.Add(Label("Загрузка…", 16, false, Muted));
-        return Show(root, nameof(MainWindowViewModel.Screen), ScreenKind.Loading);
+        return Show(root, nameof(AppViewModel.Screen), ScreenKind.Loading);
     }
 
     /// <summary>
@@ -53,9 +53,9 @@ internal static class ServerUi
     private static Control Login()
     {
         var footer = Col(12);
-        footer.Children.Add(Btn("accent", "Войти через Telegram", nameof(MainWindowViewModel.StartLoginCommand)));
-        footer.Children.Add(Btn("glass", "Войти по ссылке подписки", nameof(MainWindowViewModel.OpenLinkLoginCommand)));
-        footer.Children.Add(Err(nameof(MainWindowViewModel.Error)));
+        footer.Children.Add(Btn("accent", "Войти через Telegram", nameof(AppViewModel.StartLoginCommand)));
+        footer.Children.Add(Btn("glass", "Войти по ссылке подписки", nameof(AppViewModel.OpenLinkLoginCommand)));
+        footer.Children.Add(Err(nameof(AppViewModel.Error)));
         DockPanel.SetDock(footer, Dock.Bottom);
         var meta = Col(10, vertical: VerticalAlignment.Center);
         meta.Children.Add(Label("EldaTor", 34, true, null, TextAlignment.Center));
@@ -65,7 +65,7 @@ internal static class ServerUi
         var panel = new DockPanel { Margin = new(28, 24) };
         panel.Children.Add(footer);
         panel.Children.Add(meta);
-        return Show(panel, nameof(MainWindowViewModel.Screen), ScreenKind.Login);
+        return Show(panel, nameof(AppViewModel.Screen), ScreenKind.Login);
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ internal static class ServerUi
     /// </summary>
     private static Control Code()
     {
-        var back = Btn("glass", "Назад", nameof(MainWindowViewModel.CancelLoginCommand));
+        var back = Btn("glass", "Назад", nameof(AppViewModel.CancelLoginCommand));
         back.Width = 120;
         back.HorizontalAlignment = HorizontalAlignment.Left;
         DockPanel.SetDock(back, Dock.Top);
@@ -85,18 +85,18 @@ internal static class ServerUi
         // MaxLength 12 matches the 12-digit code named in the hint above, and the watermark shows
         // twelve placeholder digits.
         var code = new TextBox { Watermark = "000000000000", FontSize = 22, MaxLength = 12, HorizontalContentAlignment = HorizontalAlignment.Center };
-        code.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.Code)));
+        code.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.Code)));
         body.Children.Add(code);
         // The countdown reads SecondsLeft. For example, 45 renders as "Осталось 45 с".
-        body.Children.Add(BindText(nameof(MainWindowViewModel.SecondsLeft), "Осталось {0} с", Muted, 14, false, TextAlignment.Center));
-        body.Children.Add(Btn("accent", "Подтвердить", nameof(MainWindowViewModel.SubmitCodeCommand)));
-        body.Children.Add(Btn("glass", "Открыть бота снова", nameof(MainWindowViewModel.ReopenBotCommand)));
-        body.Children.Add(Err(nameof(MainWindowViewModel.Error)));
+        body.Children.Add(BindText(nameof(AppViewModel.SecondsLeft), "Осталось {0} с", Muted, 14, false, TextAlignment.Center));
+        body.Children.Add(Btn("accent", "Подтвердить", nameof(AppViewModel.SubmitCodeCommand)));
+        body.Children.Add(Btn("glass", "Открыть бота снова", nameof(AppViewModel.ReopenBotCommand)));
+        body.Children.Add(Err(nameof(AppViewModel.Error)));
 
         var panel = new DockPanel { Margin = new(28, 24) };
         panel.Children.Add(back);
         panel.Children.Add(body);
-        return Show(panel, nameof(MainWindowViewModel.Screen), ScreenKind.Code);
+        return Show(panel, nameof(AppViewModel.Screen), ScreenKind.Code);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ internal static class ServerUi
     /// </summary>
     private static Control Link()
     {
-        var back = Btn("glass", "Назад", nameof(MainWindowViewModel.CancelLoginCommand));
+        var back = Btn("glass", "Назад", nameof(AppViewModel.CancelLoginCommand));
         back.Width = 120;
         back.HorizontalAlignment = HorizontalAlignment.Left;
         DockPanel.SetDock(back, Dock.Top);
@@ -113,15 +113,15 @@ internal static class ServerUi
         body.Children.Add(Label("Вход по ссылке", 26, true, null, TextAlignment.Center));
         body.Children.Add(Label("Вставьте ссылку подписки или alias.", 14, false, Muted, TextAlignment.Center));
         var input = new TextBox { Watermark = "https://… или alias" };
-        input.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.LinkInput)));
+        input.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.LinkInput)));
         body.Children.Add(input);
-        body.Children.Add(Btn("accent", "Войти", nameof(MainWindowViewModel.LoginWithLinkCommand)));
-        body.Children.Add(Err(nameof(MainWindowViewModel.Error)));
+        body.Children.Add(Btn("accent", "Войти", nameof(AppViewModel.LoginWithLinkCommand)));
+        body.Children.Add(Err(nameof(AppViewModel.Error)));
 
         var panel = new DockPanel { Margin = new(28, 24) };
         panel.Children.Add(back);
         panel.Children.Add(body);
-        return Show(panel, nameof(MainWindowViewModel.Screen), ScreenKind.Link);
+        return Show(panel, nameof(AppViewModel.Screen), ScreenKind.Link);
     }
 
     /// <summary>
@@ -138,13 +138,13 @@ internal static class ServerUi
             tabs.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         }
 
-        var keys = Btn("tab", "Ключи", nameof(MainWindowViewModel.SetTabCommand), TabKind.Keys);
-        var connect = Btn("tab", "Подключение", nameof(MainWindowViewModel.SetTabCommand), TabKind.Connect);
-        var profile = Btn("tab", "Профиль", nameof(MainWindowViewModel.SetTabCommand), TabKind.Profile);
-        var about = Btn("tab", "О программе", nameof(MainWindowViewModel.SetTabCommand), TabKind.About);
+        var keys = Btn("tab", "Ключи", nameof(AppViewModel.SetTabCommand), TabKind.Keys);
+        var connect = Btn("tab", "Подключение", nameof(AppViewModel.SetTabCommand), TabKind.Connect);
+        var profile = Btn("tab", "Профиль", nameof(AppViewModel.SetTabCommand), TabKind.Profile);
+        var about = Btn("tab", "О программе", nameof(AppViewModel.SetTabCommand), TabKind.About);
         // This binding replaces the static "О программе" text, so the About tab shows
         // UpdateTabLabel.
-        about.Bind(ContentControl.ContentProperty, new Binding(nameof(MainWindowViewModel.UpdateTabLabel)));
+        about.Bind(ContentControl.ContentProperty, new Binding(nameof(AppViewModel.UpdateTabLabel)));
         Grid.SetColumn(connect, 1);
         Grid.SetColumn(profile, 2);
         Grid.SetColumn(about, 3);
@@ -165,7 +165,7 @@ internal static class ServerUi
         };
         // The tab bar is visible only while Overlay equals OverlayKind.None, which hides it
         // whenever any overlay is open.
-        bar.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.Overlay))
+        bar.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.Overlay))
         {
             Converter = Eq,
             ConverterParameter = OverlayKind.None
@@ -197,7 +197,7 @@ internal static class ServerUi
         var panel = new DockPanel();
         panel.Children.Add(bar);
         panel.Children.Add(content);
-        return Show(panel, nameof(MainWindowViewModel.Screen), ScreenKind.Home);
+        return Show(panel, nameof(AppViewModel.Screen), ScreenKind.Home);
     }
 
     /// <summary>
@@ -208,11 +208,11 @@ internal static class ServerUi
     {
         var body = Col(12);
         body.Children.Add(Label("Ключи", 26, true));
-        body.Children.Add(Items<KeyInfo>(nameof(MainWindowViewModel.Keys), key =>
+        body.Children.Add(Items<KeyInfo>(nameof(AppViewModel.Keys), key =>
         {
             // Inside an item template the DataContext is the KeyInfo, so the command is looked up
             // on the window's DataContext via fromWindow.
-            var row = Btn("glass", "", nameof(MainWindowViewModel.OpenKeyCommand), fromWindow: true);
+            var row = Btn("glass", "", nameof(AppViewModel.OpenKeyCommand), fromWindow: true);
             row.HorizontalContentAlignment = HorizontalAlignment.Left;
             row.Margin = new(0, 0, 0, 10);
             // A Binding with no path passes the whole row item as the command parameter.
@@ -226,13 +226,13 @@ internal static class ServerUi
         var empty = Label("Ключей пока нет — купите подписку во вкладке Профиль.", 14, false, Muted);
         // The empty-state line shows only when Keys.Count equals 0. The Eq converter compares the
         // count to the boxed int 0.
-        empty.Bind(Visual.IsVisibleProperty, new Binding($"{nameof(MainWindowViewModel.Keys)}.Count")
+        empty.Bind(Visual.IsVisibleProperty, new Binding($"{nameof(AppViewModel.Keys)}.Count")
         {
             Converter = Eq,
             ConverterParameter = 0
         });
         body.Children.Add(empty);
-        return Show(Scroll(body), nameof(MainWindowViewModel.Tab), TabKind.Keys);
+        return Show(Scroll(body), nameof(AppViewModel.Tab), TabKind.Keys);
     }
 
     /// <summary>
@@ -242,52 +242,52 @@ internal static class ServerUi
     private static Control TabConnect()
     {
         var body = Col(16);
-        body.Children.Add(BindText(nameof(MainWindowViewModel.CurrentKeyName), bold: true, size: 22));
-        var power = Btn("accent", "", nameof(MainWindowViewModel.ConnectCommand));
+        body.Children.Add(BindText(nameof(AppViewModel.CurrentKeyName), bold: true, size: 22));
+        var power = Btn("accent", "", nameof(AppViewModel.ConnectCommand));
         power.Height = 72;
         power.FontSize = 20;
-        power.Bind(ContentControl.ContentProperty, new Binding(nameof(MainWindowViewModel.PowerLabel)));
+        power.Bind(ContentControl.ContentProperty, new Binding(nameof(AppViewModel.PowerLabel)));
         body.Children.Add(power);
-        body.Children.Add(BindText(nameof(MainWindowViewModel.PowerSub), fg: Muted, align: TextAlignment.Center));
-        body.Children.Add(Btn("glass", "Серверы и автовыбор", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Servers));
-        body.Children.Add(Btn("glass", "Подробности ключа", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Key));
-        return Show(Scroll(body), nameof(MainWindowViewModel.Tab), TabKind.Connect);
+        body.Children.Add(BindText(nameof(AppViewModel.PowerSub), fg: Muted, align: TextAlignment.Center));
+        body.Children.Add(Btn("glass", "Серверы и автовыбор", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Servers));
+        body.Children.Add(Btn("glass", "Подробности ключа", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Key));
+        return Show(Scroll(body), nameof(AppViewModel.Tab), TabKind.Connect);
     }
 
     private static Control TabProfile()
     {
         var body = Col(12);
-        body.Children.Add(BindText(nameof(MainWindowViewModel.DisplayName), bold: true, size: 22));
+        body.Children.Add(BindText(nameof(AppViewModel.DisplayName), bold: true, size: 22));
         // The nested path renders blank through BindText's FallbackValue when Profile or User is
         // null. For 1500 it shows "Баланс 1,500 ₽", with the separator set by culture.
         body.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.Profile)}.{nameof(AccountProfile.User)}.{nameof(UserInfo.BalanceRub)}",
+            $"{nameof(AppViewModel.Profile)}.{nameof(Profile.User)}.{nameof(UserInfo.BalanceRub)}",
             "Баланс {0:N0} ₽", Muted));
-        body.Children.Add(Btn("glass", "Баланс и пополнение", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Topup));
-        body.Children.Add(Btn("glass", "Уведомления", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Notifications));
-        body.Children.Add(Btn("accent", "Купить / продлить подписку", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Plans));
-        body.Children.Add(Btn("glass", "Статистика подключений", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Stats));
-        body.Children.Add(Btn("glass", "Реферальная программа", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Referral));
+        body.Children.Add(Btn("glass", "Баланс и пополнение", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Topup));
+        body.Children.Add(Btn("glass", "Уведомления", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Notifications));
+        body.Children.Add(Btn("accent", "Купить / продлить подписку", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Plans));
+        body.Children.Add(Btn("glass", "Статистика подключений", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Stats));
+        body.Children.Add(Btn("glass", "Реферальная программа", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Referral));
         var promo = new TextBox { Watermark = "Промокод" };
-        promo.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.Promo)));
+        promo.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.Promo)));
         body.Children.Add(promo);
-        body.Children.Add(Btn("glass", "Применить промокод", nameof(MainWindowViewModel.ApplyPromoCommand)));
-        body.Children.Add(BindText(nameof(MainWindowViewModel.AccountMessage), fg: Accent));
-        var admin = Btn("glass", "Панель администратора", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Admin);
+        body.Children.Add(Btn("glass", "Применить промокод", nameof(AppViewModel.ApplyPromoCommand)));
+        body.Children.Add(BindText(nameof(AppViewModel.AccountMessage), fg: Accent));
+        var admin = Btn("glass", "Панель администратора", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Admin);
         // The admin button is visible only while IsAdmin is true.
-        admin.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.IsAdmin)));
+        admin.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.IsAdmin)));
         body.Children.Add(admin);
-        body.Children.Add(Btn("glass", "Пробный период", nameof(MainWindowViewModel.ActivateTrialCommand)));
-        body.Children.Add(Btn("danger", "Выйти из аккаунта", nameof(MainWindowViewModel.LogoutCommand)));
-        var about = Btn("glass", "", nameof(MainWindowViewModel.SetTabCommand), TabKind.About);
+        body.Children.Add(Btn("glass", "Пробный период", nameof(AppViewModel.ActivateTrialCommand)));
+        body.Children.Add(Btn("danger", "Выйти из аккаунта", nameof(AppViewModel.LogoutCommand)));
+        var about = Btn("glass", "", nameof(AppViewModel.SetTabCommand), TabKind.About);
         // The button text comes from the Version binding. For example, version 1.2 shows "О
         // программе · 1.2".
-        about.Bind(ContentControl.ContentProperty, new Binding(nameof(MainWindowViewModel.Version))
+        about.Bind(ContentControl.ContentProperty, new Binding(nameof(AppViewModel.Version))
         {
             StringFormat = "О программе · {0}"
         });
         body.Children.Add(about);
-        return Show(Scroll(body), nameof(MainWindowViewModel.Tab), TabKind.Profile);
+        return Show(Scroll(body), nameof(AppViewModel.Tab), TabKind.Profile);
     }
 
     /// <summary>
@@ -301,7 +301,7 @@ internal static class ServerUi
 
         var card = Col(8);
         card.Children.Add(Label("EldaTor", 22, true));
-        card.Children.Add(BindText(nameof(MainWindowViewModel.Version), "Версия {0}", Accent, 16));
+        card.Children.Add(BindText(nameof(AppViewModel.Version), "Версия {0}", Accent, 16));
         card.Children.Add(Label(
             "VPN-клиент для Windows. Подпись — сертификат издателя EldaTor.",
             14, false, Muted));
@@ -314,32 +314,32 @@ internal static class ServerUi
             Child = card
         });
 
-        body.Children.Add(BindText(nameof(MainWindowViewModel.UpdateStatus), size: 14));
+        body.Children.Add(BindText(nameof(AppViewModel.UpdateStatus), size: 14));
         // The progress bar spans 0 to 100, so UpdateProgress is read as a percentage. It is shown
         // only while UpdateBusy is true.
         var progress = new ProgressBar { Minimum = 0, Maximum = 100 };
-        progress.Bind(RangeBase.ValueProperty, new Binding(nameof(MainWindowViewModel.UpdateProgress)));
-        progress.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.UpdateBusy)));
+        progress.Bind(RangeBase.ValueProperty, new Binding(nameof(AppViewModel.UpdateProgress)));
+        progress.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.UpdateBusy)));
         body.Children.Add(progress);
 
-        var notes = BindText(nameof(MainWindowViewModel.LatestNotes), fg: Muted, size: 14);
+        var notes = BindText(nameof(AppViewModel.LatestNotes), fg: Muted, size: 14);
         // Notes are hidden while LatestNotes is null, so no empty gap is left.
-        notes.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.LatestNotes))
+        notes.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.LatestNotes))
         { Converter = Has });
         body.Children.Add(notes);
 
-        var check = Btn("glass", "Проверить обновления", nameof(MainWindowViewModel.RefreshUpdatesCommand));
+        var check = Btn("glass", "Проверить обновления", nameof(AppViewModel.RefreshUpdatesCommand));
         // Both update buttons are disabled while an update runs, which keeps a check and an
         // install from overlapping.
-        check.Bind(Button.IsEnabledProperty, new Binding(nameof(MainWindowViewModel.UpdateBusy)) { Converter = Not });
+        check.Bind(Button.IsEnabledProperty, new Binding(nameof(AppViewModel.UpdateBusy)) { Converter = Not });
         body.Children.Add(check);
 
-        var install = Btn("accent", "Скачать и установить", nameof(MainWindowViewModel.InstallUpdateCommand));
-        install.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.UpdateAvailable)));
-        install.Bind(Button.IsEnabledProperty, new Binding(nameof(MainWindowViewModel.UpdateBusy)) { Converter = Not });
+        var install = Btn("accent", "Скачать и установить", nameof(AppViewModel.InstallUpdateCommand));
+        install.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.UpdateAvailable)));
+        install.Bind(Button.IsEnabledProperty, new Binding(nameof(AppViewModel.UpdateBusy)) { Converter = Not });
         body.Children.Add(install);
 
-        return Show(Scroll(body), nameof(MainWindowViewModel.Tab), TabKind.About);
+        return Show(Scroll(body), nameof(AppViewModel.Tab), TabKind.About);
     }
 
     /// <summary>
@@ -347,7 +347,7 @@ internal static class ServerUi
     /// bindings.
     /// </summary>
     private static Control OverlayNotifications() => Items<AppNotification>(
-        nameof(MainWindowViewModel.Notifications),
+        nameof(AppViewModel.Notifications),
         _ =>
         {
             var stack = Col(6);
@@ -363,34 +363,34 @@ internal static class ServerUi
         // This balance comes from the Topups snapshot, separate from the profile balance on the
         // Profile tab.
         stack.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.Topups)}.{nameof(TopupSnapshot.BalanceRub)}",
+            $"{nameof(AppViewModel.Topups)}.{nameof(TopupsResult.BalanceRub)}",
             "Баланс {0:N0} ₽", Accent, 28, true));
         var amount = new TextBox { Watermark = "Сумма, ₽" };
-        amount.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.TopupAmount)));
+        amount.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.TopupAmount)));
         stack.Children.Add(amount);
 
         // Each payment method button passes its PayMethod item to SelectTopupMethodCommand.
         var methods = Items<PayMethod>(
-            $"{nameof(MainWindowViewModel.Topups)}.{nameof(TopupSnapshot.Methods)}",
+            $"{nameof(AppViewModel.Topups)}.{nameof(TopupsResult.Methods)}",
             _ =>
             {
-                var method = Btn("glass", "", nameof(MainWindowViewModel.SelectTopupMethodCommand), fromWindow: true);
+                var method = Btn("glass", "", nameof(AppViewModel.SelectTopupMethodCommand), fromWindow: true);
                 method.Margin = new(0, 0, 0, 8);
                 method.Bind(ContentControl.ContentProperty, new Binding(nameof(PayMethod.Name)));
                 method.Bind(Button.CommandParameterProperty, new Binding());
                 return method;
             });
         stack.Children.Add(methods);
-        stack.Children.Add(Btn("accent", "Пополнить", nameof(MainWindowViewModel.CreateTopupCommand)));
-        stack.Children.Add(BindText(nameof(MainWindowViewModel.TopupMessage), fg: Accent));
+        stack.Children.Add(Btn("accent", "Пополнить", nameof(AppViewModel.CreateTopupCommand)));
+        stack.Children.Add(BindText(nameof(AppViewModel.TopupMessage), fg: Accent));
         stack.Children.Add(Label("История", 16, true));
         stack.Children.Add(Items<TopupItem>(
-            $"{nameof(MainWindowViewModel.Topups)}.{nameof(TopupSnapshot.Items)}",
+            $"{nameof(AppViewModel.Topups)}.{nameof(TopupsResult.Items)}",
             _ =>
             {
                 // Cancel is shown only for items whose CanCancel is true. It passes the TopupItem
                 // itself and is docked right, so it is added before info.
-                var cancel = Btn("danger", "Отменить", nameof(MainWindowViewModel.CancelTopupCommand), fromWindow: true);
+                var cancel = Btn("danger", "Отменить", nameof(AppViewModel.CancelTopupCommand), fromWindow: true);
                 cancel.Width = 110;
                 cancel.Bind(Visual.IsVisibleProperty, new Binding(nameof(TopupItem.CanCancel)));
                 cancel.Bind(Button.CommandParameterProperty, new Binding());
@@ -413,22 +413,22 @@ internal static class ServerUi
     private static Control OverlayAdmin()
     {
         var stack = Col(10);
-        stack.Children.Add(BindText(nameof(MainWindowViewModel.Admin)
-            + "." + nameof(AdminSnapshot.Installs), "Установки: {0}"));
-        stack.Children.Add(BindText(nameof(MainWindowViewModel.Admin)
-            + "." + nameof(AdminSnapshot.Active1d), "DAU: {0}"));
+        stack.Children.Add(BindText(nameof(AppViewModel.Admin)
+            + "." + nameof(AdminOverview.Installs), "Установки: {0}"));
+        stack.Children.Add(BindText(nameof(AppViewModel.Admin)
+            + "." + nameof(AdminOverview.Active1d), "DAU: {0}"));
         var title = new TextBox { Watermark = "Заголовок" };
-        title.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.AdminTitle)));
+        title.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.AdminTitle)));
         stack.Children.Add(title);
         var body = new TextBox { Watermark = "Текст", Height = 90, AcceptsReturn = true };
-        body.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.AdminBody)));
+        body.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.AdminBody)));
         stack.Children.Add(body);
         var recipient = new TextBox { Watermark = "Всем / Telegram ID / @username" };
-        recipient.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.AdminRecipient)));
+        recipient.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.AdminRecipient)));
         stack.Children.Add(recipient);
-        stack.Children.Add(Btn("accent", "Отправить уведомление", nameof(MainWindowViewModel.SendAdminCommand)));
+        stack.Children.Add(Btn("accent", "Отправить уведомление", nameof(AppViewModel.SendAdminCommand)));
         stack.Children.Add(Items<SentNotification>(
-            nameof(MainWindowViewModel.AdminSent),
+            nameof(AppViewModel.AdminSent),
             _ =>
             {
                 var item = Col(4);
@@ -436,7 +436,7 @@ internal static class ServerUi
                 item.Children.Add(BindText(nameof(SentNotification.Body), fg: Muted, size: 14));
                 // Delete passes the SentNotification item to DeleteSentCommand on the window's
                 // DataContext.
-                var delete = Btn("danger", "Удалить", nameof(MainWindowViewModel.DeleteSentCommand), fromWindow: true);
+                var delete = Btn("danger", "Удалить", nameof(AppViewModel.DeleteSentCommand), fromWindow: true);
                 delete.Bind(Button.CommandParameterProperty, new Binding());
                 item.Children.Add(delete);
                 return CardBorder(item);
@@ -452,10 +452,10 @@ internal static class ServerUi
     {
         var stack = Col(10);
         stack.Children.Add(Items<Plan>(
-            $"{nameof(MainWindowViewModel.Plans)}.{nameof(PlansSnapshot.Plans)}",
+            $"{nameof(AppViewModel.Plans)}.{nameof(PlansResult.Plans)}",
             _ =>
             {
-                var button = Btn("glass", "", nameof(MainWindowViewModel.SelectPlanCommand), fromWindow: true);
+                var button = Btn("glass", "", nameof(AppViewModel.SelectPlanCommand), fromWindow: true);
                 button.Margin = new(0, 0, 0, 8);
                 button.HorizontalContentAlignment = HorizontalAlignment.Left;
                 button.Bind(Button.CommandParameterProperty, new Binding());
@@ -466,7 +466,7 @@ internal static class ServerUi
                 return button;
             }));
         stack.Children.Add(Label("Выберите тариф, затем нажмите «Оплатить».", 12, false, Muted));
-        stack.Children.Add(Btn("accent", "Оплатить выбранный", nameof(MainWindowViewModel.PayCommand)));
+        stack.Children.Add(Btn("accent", "Оплатить выбранный", nameof(AppViewModel.PayCommand)));
         return stack;
     }
 
@@ -475,13 +475,13 @@ internal static class ServerUi
         var stack = Col(8);
         // The positional true here is the CommandParameter passed to SetAutoModeCommand, not the
         // fromWindow flag.
-        stack.Children.Add(Btn("glass", "Автовыбор", nameof(MainWindowViewModel.SetAutoModeCommand), true));
+        stack.Children.Add(Btn("glass", "Автовыбор", nameof(AppViewModel.SetAutoModeCommand), true));
         stack.Children.Add(Items<Server>(
-            $"{nameof(MainWindowViewModel.Servers)}.{nameof(ServersSnapshot.Servers)}",
+            $"{nameof(AppViewModel.Servers)}.{nameof(ServersResult.Servers)}",
             _ =>
             {
                 // Each server row passes its Server item to SelectManualServerCommand.
-                var button = Btn("glass", "", nameof(MainWindowViewModel.SelectManualServerCommand), fromWindow: true);
+                var button = Btn("glass", "", nameof(AppViewModel.SelectManualServerCommand), fromWindow: true);
                 button.Margin = new(0, 0, 0, 8);
                 button.HorizontalContentAlignment = HorizontalAlignment.Left;
                 button.Bind(Button.CommandParameterProperty, new Binding());
@@ -498,27 +498,27 @@ internal static class ServerUi
     {
         var stack = Col(10);
         stack.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.Name)}",
+            $"{nameof(AppViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.Name)}",
             size: 20, bold: true));
         stack.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.Status)}",
+            $"{nameof(AppViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.Status)}",
             fg: Accent));
         var alias = new TextBox { Watermark = "Alias ссылки" };
-        alias.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.AliasDraft)));
+        alias.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.AliasDraft)));
         stack.Children.Add(alias);
-        stack.Children.Add(Btn("glass", "Сохранить alias", nameof(MainWindowViewModel.SaveAliasCommand)));
-        var copy = Btn("glass", "Скопировать ссылку", nameof(MainWindowViewModel.CopyCommand));
+        stack.Children.Add(Btn("glass", "Сохранить alias", nameof(AppViewModel.SaveAliasCommand)));
+        var copy = Btn("glass", "Скопировать ссылку", nameof(AppViewModel.CopyCommand));
         // Copy passes the key's SubUrl. When KeyDetail is null the parameter binding has no value.
         copy.Bind(Button.CommandParameterProperty,
-            new Binding($"{nameof(MainWindowViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.SubUrl)}"));
+            new Binding($"{nameof(AppViewModel.KeyDetail)}.{nameof(KeyDetail.Key)}.{nameof(KeyInfo.SubUrl)}"));
         stack.Children.Add(copy);
         var days = new TextBox { Watermark = "Дней заморозки" };
-        days.Bind(TextBox.TextProperty, new Binding(nameof(MainWindowViewModel.FreezeDays)));
+        days.Bind(TextBox.TextProperty, new Binding(nameof(AppViewModel.FreezeDays)));
         stack.Children.Add(days);
-        stack.Children.Add(Btn("glass", "Заморозить", nameof(MainWindowViewModel.FreezeCommand)));
-        stack.Children.Add(Btn("glass", "Разморозить", nameof(MainWindowViewModel.UnfreezeCommand)));
-        stack.Children.Add(Btn("glass", "Устройства", nameof(MainWindowViewModel.OpenOverlayCommand), OverlayKind.Devices));
-        stack.Children.Add(Btn("danger", "Отозвать ссылку", nameof(MainWindowViewModel.RevokeLinkCommand)));
+        stack.Children.Add(Btn("glass", "Заморозить", nameof(AppViewModel.FreezeCommand)));
+        stack.Children.Add(Btn("glass", "Разморозить", nameof(AppViewModel.UnfreezeCommand)));
+        stack.Children.Add(Btn("glass", "Устройства", nameof(AppViewModel.OpenOverlayCommand), OverlayKind.Devices));
+        stack.Children.Add(Btn("danger", "Отозвать ссылку", nameof(AppViewModel.RevokeLinkCommand)));
         return stack;
     }
 
@@ -526,10 +526,10 @@ internal static class ServerUi
     /// Each device row has a right-docked delete that passes the Device item.
     /// </summary>
     private static Control OverlayDevices() => Items<Device>(
-        nameof(MainWindowViewModel.Devices),
+        nameof(AppViewModel.Devices),
         _ =>
         {
-            var delete = Btn("danger", "Удалить", nameof(MainWindowViewModel.DeleteDeviceCommand), fromWindow: true);
+            var delete = Btn("danger", "Удалить", nameof(AppViewModel.DeleteDeviceCommand), fromWindow: true);
             delete.Width = 90;
             delete.Bind(Button.CommandParameterProperty, new Binding());
             DockPanel.SetDock(delete, Dock.Right);
@@ -546,13 +546,13 @@ internal static class ServerUi
     {
         var stack = Col(8);
         stack.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.Stats)}.{nameof(StatsSnapshot.Totals)}.{nameof(StatTotals.Connects)}",
+            $"{nameof(AppViewModel.Stats)}.{nameof(MyStats.Totals)}.{nameof(StatsTotals.Connects)}",
             "Подключений: {0}", null, 18));
         stack.Children.Add(BindText(
-            $"{nameof(MainWindowViewModel.Stats)}.{nameof(StatsSnapshot.Totals)}.{nameof(StatTotals.Seconds)}",
+            $"{nameof(AppViewModel.Stats)}.{nameof(MyStats.Totals)}.{nameof(StatsTotals.Seconds)}",
             "Секунд в VPN: {0}"));
         stack.Children.Add(Items<ServerStat>(
-            $"{nameof(MainWindowViewModel.Stats)}.{nameof(StatsSnapshot.Servers)}",
+            $"{nameof(AppViewModel.Stats)}.{nameof(MyStats.Servers)}",
             _ =>
             {
                 // Each stats row is laid out horizontally as a name followed by " · count". For
@@ -572,15 +572,15 @@ internal static class ServerUi
     private static Control OverlayReferral()
     {
         var stack = Col(10);
-        stack.Children.Add(BindText($"{nameof(MainWindowViewModel.Referral)}.{nameof(ReferralSnapshot.Link)}", fg: Accent));
-        var copy = Btn("glass", "Копировать ссылку", nameof(MainWindowViewModel.CopyCommand));
+        stack.Children.Add(BindText($"{nameof(AppViewModel.Referral)}.{nameof(Referral.Link)}", fg: Accent));
+        var copy = Btn("glass", "Копировать ссылку", nameof(AppViewModel.CopyCommand));
         // Copy passes the referral link itself as the parameter.
-        copy.Bind(Button.CommandParameterProperty, new Binding($"{nameof(MainWindowViewModel.Referral)}"
-            + $".{nameof(ReferralSnapshot.Link)}"));
+        copy.Bind(Button.CommandParameterProperty, new Binding($"{nameof(AppViewModel.Referral)}"
+            + $".{nameof(Referral.Link)}"));
         stack.Children.Add(copy);
-        stack.Children.Add(BindText($"{nameof(MainWindowViewModel.Referral)}.{nameof(ReferralSnapshot.Invited)}",
+        stack.Children.Add(BindText($"{nameof(AppViewModel.Referral)}.{nameof(Referral.Invited)}",
             "Приглашено: {0}"));
-        stack.Children.Add(BindText($"{nameof(MainWindowViewModel.Referral)}.{nameof(ReferralSnapshot.EarnedRub)}",
+        stack.Children.Add(BindText($"{nameof(AppViewModel.Referral)}.{nameof(Referral.EarnedRub)}",
             "Заработано: {0:N0} ₽"));
         return stack;
     }
@@ -591,7 +591,7 @@ internal static class ServerUi
     /// </summary>
     private static Control Toast()
     {
-        var text = BindText(nameof(MainWindowViewModel.Toast), fg: Bg, bold: true);
+        var text = BindText(nameof(AppViewModel.Toast), fg: Bg, bold: true);
         var border = new Border
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -602,7 +602,7 @@ internal static class ServerUi
             Background = Brush.Parse("#E614B866"),
             Child = text
         };
-        border.Bind(Visual.IsVisibleProperty, new Binding(nameof(MainWindowViewModel.Toast))
+        border.Bind(Visual.IsVisibleProperty, new Binding(nameof(AppViewModel.Toast))
         { Converter = Has });
         return border;
     }
@@ -614,7 +614,7 @@ internal static class ServerUi
     private static Border Overlay(OverlayKind kind, string title, Control body)
     {
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        var back = Btn("glass", "Назад", nameof(MainWindowViewModel.CloseOverlayCommand));
+        var back = Btn("glass", "Назад", nameof(AppViewModel.CloseOverlayCommand));
         back.Width = 110;
         header.Children.Add(back);
         var heading = Label(title, 22, true);
@@ -627,7 +627,7 @@ internal static class ServerUi
         var content = new ScrollViewer { Content = body, Margin = new(0, 16, 0, 0) };
         panel.Children.Add(content);
 
-        return Show(new Border { Background = Bg, Child = panel }, nameof(MainWindowViewModel.Overlay), kind);
+        return Show(new Border { Background = Bg, Child = panel }, nameof(AppViewModel.Overlay), kind);
     }
 
     private static ScrollViewer Scroll(Control child) => new()
