@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.Reactive;
+using Avalonia.VisualTree;
 using EldaTor.Services;
 
 namespace EldaTor.Views;
@@ -8,7 +10,18 @@ namespace EldaTor.Views;
 /// <summary>Setup section: sign-in and the whole client, the same tree server editions get.</summary>
 public sealed class SetupPage : UserControl
 {
-    public SetupPage() => Content = ServerUi.Build();
+    private IDisposable? _viewport;
+
+    public SetupPage()
+    {
+        Content = ServerUi.Build();
+        // The tree scrolls by itself and docks its tab bar to the bottom, so it takes the height
+        // that the window's scrolling frame shows (less its margin) rather than growing inside it.
+        AttachedToVisualTree += (_, _) => _viewport = this.FindAncestorOfType<ScrollViewer>()?
+            .GetObservable(ScrollViewer.ViewportProperty)
+            .Subscribe(new AnonymousObserver<Size>(size => Height = Math.Max(0, size.Height - 24)));
+        DetachedFromVisualTree += (_, _) => _viewport?.Dispose();
+    }
 }
 
 /// <summary>Logs section: the crash log, read-only, and a button that opens it in its own window.</summary>
