@@ -106,6 +106,9 @@ public class WindowTests
             var window = Open(vm);
             Click(window.FindControl<RadioButton>("NavSettings")!);
             window.GetVisualDescendants().OfType<RNeonInput>().First().Text = "https://shop.example/buy";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("https://shop.example/buy", window.GetVisualDescendants().OfType<Button>()
+                .First(b => b.Content as string == "Открыть").CommandParameter);
             window.Close();
         }
         using var again = new AppViewModel();

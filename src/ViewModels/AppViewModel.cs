@@ -183,14 +183,14 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
         s)).ToList();
 
     // Settings page links, kept in the store
-    public string? PurchaseURL { get => _store.PurchaseURL; set => _store.PurchaseURL = value; }
-    public string? PayURL { get => _store.PayURL; set => _store.PayURL = value; }
-    public string? GitURL { get => _store.GitURL; set => _store.GitURL = value; }
-    public string? DevmeURL { get => _store.DevmeURL; set => _store.DevmeURL = value; }
-    public string? AdvBundlesURL { get => _store.AdvBundlesURL; set => _store.AdvBundlesURL = value; }
-    public string? ProBoosterUrl { get => _store.ProBoosterUrl; set => _store.ProBoosterUrl = value; }
-    public string? UID { get => _store.UID; set => _store.UID = value; }
-    public string? Password { get => _store.Password; set => _store.Password = value; }
+    public string? PurchaseURL { get => _store.PurchaseURL; set { _store.PurchaseURL = value; OnPropertyChanged(); } }
+    public string? PayURL { get => _store.PayURL; set { _store.PayURL = value; OnPropertyChanged(); } }
+    public string? GitURL { get => _store.GitURL; set { _store.GitURL = value; OnPropertyChanged(); } }
+    public string? DevmeURL { get => _store.DevmeURL; set { _store.DevmeURL = value; OnPropertyChanged(); } }
+    public string? AdvBundlesURL { get => _store.AdvBundlesURL; set { _store.AdvBundlesURL = value; OnPropertyChanged(); } }
+    public string? ProBoosterUrl { get => _store.ProBoosterUrl; set { _store.ProBoosterUrl = value; OnPropertyChanged(); } }
+    public string? UID { get => _store.UID; set { _store.UID = value; OnPropertyChanged(); } }
+    public string? Password { get => _store.Password; set { _store.Password = value; OnPropertyChanged(); } }
 
     partial void OnServersChanged(ServersResult? value) => OnPropertyChanged(nameof(ServerItems));
 
