@@ -1,5 +1,7 @@
 using System.ComponentModel;
+using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using EldaTor.Models;
 using EldaTor.Services;
 using EldaTor.ViewModels;
@@ -27,7 +29,7 @@ public class AccountTests
     }
 
     [AvaloniaFact]
-    public async Task A_wrong_code_ends_the_session_and_an_expired_countdown_returns_to_the_start()
+    public async Task A_wrong_code_keeps_the_code_screen_an_unknown_session_ends_it_and_an_expired_countdown_returns_to_the_start()
     {
         await using var api = await Backend.Start();
         using var vm = new AppViewModel();
@@ -36,9 +38,28 @@ public class AccountTests
         await vm.StartLoginCommand.ExecuteAsync(null);
         var code = await api.BotCode(vm.Session!.SessionId);
         vm.Code = code == "111111111111" ? "222222222222" : "111111111111";
-        await Ui.Until(() => vm.Screen == ScreenKind.Login);
+        await Ui.Until(() => vm.Error is not null && !vm.Busy);
         Assert.Equal("Неверный код", vm.Error);
+        Assert.Equal(ScreenKind.Code, vm.Screen);
+        vm.Code = code;
+        await Ui.Until(() => vm.Screen == ScreenKind.Home, what: "signed in by the bot's code");
+        vm.LogoutCommand.Execute(null);
+
+        await vm.StartLoginCommand.ExecuteAsync(null);
+        code = await api.BotCode(vm.Session!.SessionId);
+        // The session is used up elsewhere, so the stand-in no longer knows it.
+        (await api.Http.PostAsync("shop/app/api/mobile/login/verify", JsonContent.Create(new { session_id = vm.Session.SessionId, code }))).EnsureSuccessStatusCode();
+        vm.Code = code;
+        await Ui.Until(() => vm.Screen == ScreenKind.Login);
         Assert.Null(vm.Session);
+        vm.SecondsLeft = 1;
+        vm.LinkInput = "demo";
+        await vm.LoginWithLinkCommand.ExecuteAsync(null);
+        await Ui.Until(() => vm.Screen == ScreenKind.Home);
+        await Task.Delay(2500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(ScreenKind.Home, vm.Screen);
+        vm.LogoutCommand.Execute(null);
 
         await vm.StartLoginCommand.ExecuteAsync(null);
         vm.SecondsLeft = 1;

@@ -17,7 +17,7 @@ namespace EldaTor.Services;
 internal sealed class ApiException(string message, bool retry = false, bool unauthorized = false) : Exception(message)
 {
     /// <summary>
-    /// Whether the caller may retry; nothing in this client sets it.
+    /// Whether the caller may retry; set when a not-ok answer of a public call says retry: true.
     /// </summary>
     public bool Retry { get; } = retry;
     /// <summary>
@@ -302,7 +302,8 @@ internal sealed class ApiClient
     {
         if (IsFalse(node["ok"]))
         {
-            throw new ApiException(NodeText(node["error"]) ?? NodeText(node["message"]) ?? "Ошибка запроса");
+            throw new ApiException(NodeText(node["error"]) ?? NodeText(node["message"]) ?? "Ошибка запроса",
+                node["retry"] is JsonValue r && r.TryGetValue(out bool retry) && retry);
         }
         return JsonSerializer.Deserialize<T>(node, JsonOpts) ?? throw new ApiException("Пустой ответ");
     }

@@ -384,6 +384,7 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             // the code screen open.
             if (e is ApiException x && !x.Retry)
             {
+                _countdownCts?.Cancel();
                 Screen = ScreenKind.Login;
                 Session = null;
             }

@@ -122,7 +122,7 @@ public static class StubApi
                 s.Logins.Remove(sid);
                 return Fail("Сессия входа истекла, начните заново");
             }
-            if ((r.B.S("code") ?? "").Trim() != l.Code) return Fail("Неверный код");
+            if ((r.B.S("code") ?? "").Trim() != l.Code) return Ok(new { ok = false, error = "Неверный код", retry = true });
             s.Logins.Remove(sid);
             return Ok(new { ok = true, token = s.Issue(1001) });
         });
