@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using EldaTor.Models;
@@ -37,6 +39,42 @@ public class ConnectTests
         Assert.Equal(("dead", false), (vm.SelectedServer!.Id, vm.AutoMode));
         vm.SetAutoModeCommand.Execute(true);
         Assert.Equal("live", vm.SelectedServer!.Id);
+
+        // A probe of a server whose connects hang (a full accept queue) is superseded by the
+        // probe of the key's servers; when its connects would have timed out, nothing of it lands.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(0);
+        using var queued = new TcpClient();
+        await queued.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        vm.Servers = new ServersResult { Servers = [new Server { Id = "slow", Name = "S", Online = true, Protocol = "vless",
+            Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, Uuid = "u" }] };
+        vm.AutoPickId = null;
+        vm.SetAutoModeCommand.Execute(true);
+        vm.SelectKeyCommand.Execute(vm.CurrentKey!.Id);
+        await Ui.Until(() => vm.AutoPickId == "live" && !vm.Probing, what: "the key's probe");
+        await Task.Delay(6500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("live", vm.AutoPickId);
+        Assert.False(vm.Probes.ContainsKey("slow"));
+        listener.Stop();
+    }
+
+    [AvaloniaFact]
+    public async Task Disconnecting_while_a_dead_server_is_checked_stays_disconnected()
+    {
+        await using var api = await Backend.Start();
+        using var server = new VpnServer();
+        using var vm = await Probed();
+        vm.SelectManualServerCommand.Execute(vm.Servers!.Servers.First(s => s.Id == "dead"));
+
+        vm.ConnectCommand.Execute(null);
+        await Ui.Until(() => vm.Vpn is VpnState.Connected, 10, "connected to the dead server");
+        await Task.Delay(2000);
+        vm.ConnectCommand.Execute(null);
+        await Task.Delay(8000);
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<VpnState.Disconnected>(vm.Vpn);
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", XrayConfig.HttpPort));
     }
 
     [AvaloniaFact]

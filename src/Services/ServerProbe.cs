@@ -12,18 +12,19 @@ internal static class ServerProbe
 {
     private const int Attempts = 3;
 
-    public static async Task<List<Probe>> ProbeAll(IReadOnlyList<Server> servers, Action<Probe> onEach)
+    public static async Task<List<Probe>> ProbeAll(IReadOnlyList<Server> servers, Action<Probe> onEach, CancellationToken ct = default)
     {
         var probes = await Task.WhenAll(servers.Select(async server =>
         {
-            var probe = await ProbeOne(server);
+            var probe = await ProbeOne(server, ct);
+            ct.ThrowIfCancellationRequested();
             onEach(probe);
             return probe;
         }));
         return probes.ToList();
     }
 
-    private static async Task<Probe> ProbeOne(Server server)
+    private static async Task<Probe> ProbeOne(Server server, CancellationToken ct)
     {
         int? best = null;
         var failures = 0;
@@ -33,12 +34,13 @@ internal static class ServerProbe
             try
             {
                 using var client = new TcpClient();
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                timeout.CancelAfter(TimeSpan.FromSeconds(2));
                 await client.ConnectAsync(server.Host, server.Port, timeout.Token);
                 var ms = (int)watch.ElapsedMilliseconds;
                 best = best is null ? ms : Math.Min(best.Value, ms);
             }
-            catch
+            catch when (!ct.IsCancellationRequested)
             {
                 failures++;
             }

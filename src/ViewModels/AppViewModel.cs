@@ -618,15 +618,16 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
     {
         var list = Servers?.Servers ?? [];
         if (list.Count == 0) return;
-        // A newer probe cancels the source of the previous one. The token is never passed to
-        // ProbeAll here, so the earlier probe can still finish and write its results.
+        // A newer probe cancels the source of the previous one, whose connects end at once, so
+        // the earlier probe writes nothing and shows no error.
         _probeCts?.Cancel();
         _probeCts = new CancellationTokenSource();
+        var ct = _probeCts.Token;
         await OnUi(() => Probing = true);
         try
         {
             var results = await ServerProbe.ProbeAll(list, p =>
-                Dispatcher.UIThread.Post(() => Probes = new Dictionary<string, Probe>(Probes) { [p.ServerId] = p }));
+                Dispatcher.UIThread.Post(() => Probes = new Dictionary<string, Probe>(Probes) { [p.ServerId] = p }), ct);
             var map = results.ToDictionary(x => x.ServerId);
             // The last auto pick is passed in so that SmartSelect can weigh it. The new pick is
             // stored even when it is null.
@@ -646,9 +647,12 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
                 if (name is not null) _telemetry.Track("probe", null, name, p.RttMs ?? -1);
             }
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+        }
         finally
         {
-            await OnUi(() => Probing = false);
+            if (!ct.IsCancellationRequested) await OnUi(() => Probing = false);
         }
     }
 
@@ -748,6 +752,8 @@ public sealed partial class AppViewModel : ObservableObject, IDisposable
             if (rtt is not null) break;
             await Task.Delay(1500);
         }
+        // A check whose connection was since ended or replaced does nothing more.
+        if (Vpn != state) return;
         if (rtt is not null)
         {
             _vpn.SetLatency(rtt.Value);
