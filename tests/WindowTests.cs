@@ -146,4 +146,22 @@ public class WindowTests
         Assert.Equal(OverlayKind.None, vm.Overlay);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Clicking_the_unread_notification_card_marks_it_read_on_the_server()
+    {
+        await using var api = await Backend.Start();
+        using var vm = await Ui.SignedIn();
+        var window = Open(vm);
+        Click(window.FindControl<RadioButton>("NavSetup")!);
+        vm.OpenOverlayCommand.Execute(OverlayKind.Notifications);
+        await Ui.Until(() => vm.Notifications.Any(n => !n.Read), what: "notifications");
+        Dispatcher.UIThread.RunJobs();
+
+        Click(window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.DataContext is Models.AppNotification { Read: false }));
+        await Ui.Until(() => !vm.OpenNotificationCommand.IsRunning);
+        var (profile, _) = await new ApiClient(() => new AppStore().Token).ProfileWithRaw();
+        Assert.Equal(0, profile.User.UnreadNotifications);
+        window.Close();
+    }
 }

@@ -346,16 +346,28 @@ internal static class ServerUi
     /// The item builder's argument is always default (see Items). Rows read their item only through
     /// bindings.
     /// </summary>
-    private static Control OverlayNotifications() => Items<AppNotification>(
-        nameof(AppViewModel.Notifications),
-        _ =>
-        {
-            var stack = Col(6);
-            stack.Children.Add(BindText(nameof(AppNotification.Title), size: 14, bold: true));
-            stack.Children.Add(BindText(nameof(AppNotification.Body), fg: Muted, size: 14));
-            stack.Children.Add(BindText(nameof(AppNotification.CreatedAt), fg: Muted, size: 11));
-            return CardBorder(stack);
-        });
+    private static Control OverlayNotifications()
+    {
+        var list = Col(8);
+        list.Children.Add(Btn("glass", "Прочитать все", nameof(AppViewModel.MarkAllReadCommand)));
+        list.Children.Add(Items<AppNotification>(
+            nameof(AppViewModel.Notifications),
+            _ =>
+            {
+                // Each card passes its AppNotification to OpenNotificationCommand.
+                var button = Btn("glass", "", nameof(AppViewModel.OpenNotificationCommand), fromWindow: true);
+                button.Margin = new(0, 0, 0, 8);
+                button.HorizontalContentAlignment = HorizontalAlignment.Left;
+                button.Bind(Button.CommandParameterProperty, new Binding());
+                var stack = Col(6);
+                stack.Children.Add(BindText(nameof(AppNotification.Title), size: 14, bold: true));
+                stack.Children.Add(BindText(nameof(AppNotification.Body), fg: Muted, size: 14));
+                stack.Children.Add(BindText(nameof(AppNotification.CreatedAt), fg: Muted, size: 11));
+                button.Content = stack;
+                return button;
+            }));
+        return list;
+    }
 
     private static Control OverlayTopup()
     {
