@@ -44,10 +44,11 @@ public class ConnectTests
         // probe of the key's servers; when its connects would have timed out, nothing of it lands.
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(0);
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         using var queued = new TcpClient();
-        await queued.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        await queued.ConnectAsync(IPAddress.Loopback, port);
         vm.Servers = new ServersResult { Servers = [new Server { Id = "slow", Name = "S", Online = true, Protocol = "vless",
-            Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, Uuid = "u" }] };
+            Host = "127.0.0.1", Port = port, Uuid = "u" }] };
         vm.AutoPickId = null;
         vm.SetAutoModeCommand.Execute(true);
         vm.SelectKeyCommand.Execute(vm.CurrentKey!.Id);
