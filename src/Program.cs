@@ -14,7 +14,7 @@ internal static partial class Program
     {
         try
         {
-            CrashLog.Write($"start 1.2.15 {OsInfo.Describe} path={Environment.ProcessPath}");
+            CrashLog.Write($"start {ApiClient.Version} {OsInfo.Describe} path={Environment.ProcessPath}");
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
                 CrashLog.Write("unhandled", e.ExceptionObject as Exception);
             TaskScheduler.UnobservedTaskException += (_, e) =>

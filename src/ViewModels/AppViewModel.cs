@@ -17,7 +17,7 @@ namespace EldaTor.ViewModels;
 /// <summary>Корень состояния: экраны, оверлеи, команды и авто-выбор сервера.</summary>
 public sealed partial class AppViewModel : ObservableObject, IDisposable
 {
-    public string Version => "1.2.15";
+    public string Version => ApiClient.Version;
 
     private readonly AppStore _store = new();
     private readonly ApiClient _api;
