@@ -138,7 +138,7 @@ public partial class MainWindow : Window
     private static Border Card(Control child) =>
         new Border
         {
-            Background = Brush.Parse("#14FFFFFF"),
+            Background = CardBackground,
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(12),
             Margin = new Thickness(0, 0, 0, 8),
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // N0 rounds to a whole number with group separators; 1234.6 shows as "1,235 ₽" in en-US.
         balanceText.Bind(TextBlock.TextProperty, new Binding("BalanceBalance") { StringFormat = "{0:N0} ₽" });
 
-        var noteText = new TextBlock { Foreground = Brush.Parse("#FF9CC9B3"), FontSize = 12 };
+        var noteText = new TextBlock { Foreground = MutedBrush, FontSize = 12 };
         noteText.Bind(TextBlock.TextProperty, new Binding("BalanceNote"));
 
         var dock = new DockPanel();
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         var serverText = new TextBlock { FontWeight = FontWeight.Bold };
         serverText.Bind(TextBlock.TextProperty, new Binding("SelectedServerText"));
 
-        var pingText = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#FF9CC9B3") };
+        var pingText = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = MutedBrush };
         pingText.Bind(TextBlock.TextProperty, new Binding("SelectedServerPing"));
 
         var deleteBtn = new Button { Content = "Удалить" };

@@ -6,7 +6,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.Reactive;
 using EldaTor.Models;
 using EldaTor.Services;
@@ -35,7 +34,7 @@ public partial class MainWindow : Window
 
         var subtitle = new TextBlock
         {
-            Foreground = new ImmutableSolidColorBrush(0xFF9CC9B3),
+            Foreground = MutedBrush,
             FontSize = 12
         };
         subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
@@ -51,7 +50,7 @@ public partial class MainWindow : Window
     {
         var card = new Border
         {
-            Background = new ImmutableSolidColorBrush(0x14FFFFFF),
+            Background = CardBackground,
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(12),
             Margin = new Thickness(0, 0, 0, 8)
@@ -80,7 +79,7 @@ public partial class MainWindow : Window
         var details = new TextBlock
         {
             FontSize = 11,
-            Foreground = new ImmutableSolidColorBrush(0xFF9CC9B3)
+            Foreground = MutedBrush
         };
         details.Bind(TextBlock.TextProperty, new Binding("Details"));
 
