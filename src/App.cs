@@ -88,16 +88,16 @@ public class App : Application {
         var redFill = Brush("#22FF6B6B");
         var redBorder = Brush("#66FF6B6B");
         // Thickness(18, 14) is 18 horizontal and 14 vertical, the same as Padding="18,14" in XAML.
-        var p = new Thickness(18, 14);
-        var bp = new Thickness(16, 12);
-        var tp = new Thickness(12, 10);
-        var ip = new Thickness(14, 10);
+        var accentPadding = new Thickness(18, 14);
+        var buttonPadding = new Thickness(16, 12);
+        var tabPadding = new Thickness(12, 10);
+        var inputPadding = new Thickness(14, 10);
         AddStyle(x => x.OfType<Window>(), new Setter(Window.BackgroundProperty, bg), new Setter(Window.ForegroundProperty, fg));
-        AddStyle(x => x.OfType<TextBox>(), new Setter(TextBox.BackgroundProperty, fill), new Setter(TextBox.BorderBrushProperty, border), new Setter(TextBox.CornerRadiusProperty, new CornerRadius(14)), new Setter(TextBox.PaddingProperty, ip), new Setter(TextBox.ForegroundProperty, fg));
-        AddStyle(x => x.OfType<Button>().Class("accent"), new Setter(Button.BackgroundProperty, green), new Setter(Button.ForegroundProperty, bg), new Setter(Button.FontWeightProperty, FontWeight.Bold), new Setter(Button.CornerRadiusProperty, new CornerRadius(18)), new Setter(Button.PaddingProperty, p), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left), new Setter(Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
-        AddStyle(x => x.OfType<Button>().Class("glass"), new Setter(Button.BackgroundProperty, fill), new Setter(Button.ForegroundProperty, fg), new Setter(Button.BorderBrushProperty, border), new Setter(Button.BorderThicknessProperty, new Thickness(1)), new Setter(Button.CornerRadiusProperty, new CornerRadius(16)), new Setter(Button.PaddingProperty, bp), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left), new Setter(Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
-        AddStyle(x => x.OfType<Button>().Class("danger"), new Setter(Button.BackgroundProperty, redFill), new Setter(Button.ForegroundProperty, red), new Setter(Button.BorderBrushProperty, redBorder), new Setter(Button.BorderThicknessProperty, new Thickness(1)), new Setter(Button.CornerRadiusProperty, new CornerRadius(16)), new Setter(Button.PaddingProperty, bp), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left));
-        AddStyle(x => x.OfType<Button>().Class("tab"), new Setter(Button.BackgroundProperty, Brushes.Transparent), new Setter(Button.ForegroundProperty, muted), new Setter(Button.PaddingProperty, tp));
+        AddStyle(x => x.OfType<TextBox>(), new Setter(TextBox.BackgroundProperty, fill), new Setter(TextBox.BorderBrushProperty, border), new Setter(TextBox.CornerRadiusProperty, new CornerRadius(14)), new Setter(TextBox.PaddingProperty, inputPadding), new Setter(TextBox.ForegroundProperty, fg));
+        AddStyle(x => x.OfType<Button>().Class("accent"), new Setter(Button.BackgroundProperty, green), new Setter(Button.ForegroundProperty, bg), new Setter(Button.FontWeightProperty, FontWeight.Bold), new Setter(Button.CornerRadiusProperty, new CornerRadius(18)), new Setter(Button.PaddingProperty, accentPadding), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left), new Setter(Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
+        AddStyle(x => x.OfType<Button>().Class("glass"), new Setter(Button.BackgroundProperty, fill), new Setter(Button.ForegroundProperty, fg), new Setter(Button.BorderBrushProperty, border), new Setter(Button.BorderThicknessProperty, new Thickness(1)), new Setter(Button.CornerRadiusProperty, new CornerRadius(16)), new Setter(Button.PaddingProperty, buttonPadding), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left), new Setter(Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
+        AddStyle(x => x.OfType<Button>().Class("danger"), new Setter(Button.BackgroundProperty, redFill), new Setter(Button.ForegroundProperty, red), new Setter(Button.BorderBrushProperty, redBorder), new Setter(Button.BorderThicknessProperty, new Thickness(1)), new Setter(Button.CornerRadiusProperty, new CornerRadius(16)), new Setter(Button.PaddingProperty, buttonPadding), new Setter(Button.HorizontalAlignmentProperty, HorizontalAlignment.Left));
+        AddStyle(x => x.OfType<Button>().Class("tab"), new Setter(Button.BackgroundProperty, Brushes.Transparent), new Setter(Button.ForegroundProperty, muted), new Setter(Button.PaddingProperty, tabPadding));
         AddStyle(x => x.OfType<ScrollViewer>(), new Setter(ScrollViewer.PaddingProperty, new Thickness(0)));
         AddStyle(x => x.OfType<ProgressBar>(), new Setter(ProgressBar.ForegroundProperty, green), new Setter(ProgressBar.BackgroundProperty, fill), new Setter(ProgressBar.HeightProperty, 8.0), new Setter(ProgressBar.CornerRadiusProperty, new CornerRadius(4)));
     }
