@@ -741,7 +741,7 @@ internal static class ServerUi
     /// Walks up to the nearest Window and reads the command from its DataContext.
     /// </summary>
     private static Binding WinCmd(string command)
-        => new($"DataContext." + command)
+        => new("DataContext." + command)
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -756,7 +756,7 @@ internal static class ServerUi
     /// </summary>
     private static ItemsControl Items<T>(string path, Func<T, Control> build)
     {
-        var list = new ItemsControl { ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<T>((_, _) => build((T)default!), true) };
+        var list = new ItemsControl { ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<T>((_, _) => build(default!), true) };
         list.Bind(ItemsControl.ItemsSourceProperty, new Binding(path) { FallbackValue = Array.Empty<object>() });
         return list;
     }
